@@ -168,7 +168,7 @@ namespace TALDANEX.Thread
 			if(QR != null) 
 			{
 				QR.Add(thread);
-				if(ThreadAdded != null) ThreadAdded(this, new ThreadAddEventArgs(thread, PooledThread.DefaultCategory));
+				if(ThreadAdded != null) ThreadAdded(this, new ThreadAddEventArgs(thread, thread.Category));
 			}
 			else throw new Exception("Pooled thread count is zero");
 		}
