@@ -34,10 +34,13 @@ namespace TALDANEX.Thread
 			{
 				this.Execute();
 			}
+			catch
+			{
+				// An exception from Execute is dropped so the worker goes on with its next item.
+			}
 			finally
 			{
-				// Runs in finally so listeners hear of completion even when Execute throws; the
-				// exception still propagates on the worker thread.
+				// Runs in finally so listeners hear of completion even when Execute throws.
 				if(OnThreadComplete != null) OnThreadComplete(this);
 			}
 		}
@@ -86,7 +89,7 @@ namespace TALDANEX.Thread
 				for(int i=0;i<rc;i++)
 				{
 					// The flag is set before the pool leaves the list so its worker leaves its
-					// loop at the next check, and any further Add to that pool throws.
+					// loop once its pending items have run, and any further Add to that pool throws.
 					pools[0].TerminateOnEmpty = true; //REMOVE SAFELY;
 					pools.RemoveAt(0); 
 				}
@@ -140,6 +143,7 @@ namespace TALDANEX.Thread
 			int c = 0;
 			for(int i=0;i<pools.Count;i++)
 			{
+				lock(pools[i].wThread)
 				foreach(PooledThread pthread in pools[i].wThread)
 				{
 					if(pthread.Category == Category) c++;
@@ -218,12 +222,17 @@ namespace TALDANEX.Thread
 		
 		void Execute()
 		{
-			while(!m_TerminateOnEmpty)
+			while(!m_TerminateOnEmpty || wThread.Count>0)
 			{
 				if(wThread.Count>0)
 				{
-					PooledThread managed_thread = wThread[0];
-					wThread.RemoveAt(0);
+					PooledThread managed_thread = null;
+					lock(wThread)
+					if(wThread.Count>0)
+					{
+						managed_thread = wThread[0];
+						wThread.RemoveAt(0);
+					}
 					// The item is run on this worker thread, so one slow item holds back every
 					// item queued behind it in this pool.
 					if(managed_thread!=null) managed_thread.Run(); //RUN SYNCHRONOUS!
@@ -258,7 +267,7 @@ namespace TALDANEX.Thread
 				{
 					// The newest item goes to the front and the worker always takes index 0, so
 					// the most recently added item runs first.
-					wThread.Insert(0, thread);
+					lock(wThread) wThread.Insert(0, thread);
 				}
 				catch
 				{
@@ -269,7 +278,7 @@ namespace TALDANEX.Thread
 		}
 		public void Clear()
 		{
-			this.wThread.Clear();
+			lock(wThread) this.wThread.Clear();
 		}
 	}
 	public class ThreadAddEventArgs

@@ -15,6 +15,7 @@ namespace TALDANEX.Thread.Tests
 		public int ThreadId;
 		public ManualResetEvent Started = new ManualResetEvent(false);
 		public ManualResetEvent Done = new ManualResetEvent(false);
+		public bool Throws;
 		string m_Category;
 		ManualResetEvent m_Gate;
 
@@ -35,6 +36,7 @@ namespace TALDANEX.Thread.Tests
 			lock(Log) Log.Add(this);
 			Started.Set();
 			if(m_Gate != null) m_Gate.WaitOne();
+			if(Throws) throw new InvalidOperationException(Name);
 		}
 	}
 
@@ -54,6 +56,7 @@ namespace TALDANEX.Thread.Tests
 		}
 		public void Dispose()
 		{
+			Queue.Clear();
 			Queue.PhysicalThreadCount = 0;
 			gate.Set();
 		}
@@ -85,8 +88,12 @@ namespace TALDANEX.Thread.Tests
 		[Fact]
 		public void StartRunsItemOnAWorkerThenRaisesOnThreadComplete()
 		{
+			Item bad = new Item("bad", null, null);
+			bad.Throws = true;
 			Item item = new Item("a", null, null);
-			item.Start();
+			bad.Start();
+			Assert.True(bad.Done.WaitOne(5000));
+			item.Start(); // the worker goes on after an Execute that throws
 			Assert.True(item.Done.WaitOne(5000));
 			Assert.NotEqual(Environment.CurrentManagedThreadId, item.ThreadId);
 		}
@@ -119,6 +126,16 @@ namespace TALDANEX.Thread.Tests
 			Assert.Equal(3, Queue.Count());
 			Assert.Equal(2, Queue.Count("io"));
 			Assert.Equal(1, Queue.Count("cpu"));
+			// Adding and counting while the worker takes items must neither throw nor lose one.
+			gate.Set();
+			List<Item> items = new List<Item>();
+			for(int i=0;i<200;i++)
+			{
+				items.Add(new Item("n" + i, null, null));
+				items[i].Start();
+			}
+			while(Queue.Count() > 0) Queue.Count("io");
+			foreach(Item i in items) Assert.True(i.Done.WaitOne(5000));
 		}
 
 		[Fact]
@@ -145,9 +162,13 @@ namespace TALDANEX.Thread.Tests
 		public void PhysicalThreadCountSetsHowManyItemsRunAtOnce()
 		{
 			Block(3);
+			Item pending = new Item("p", null, null);
+			pending.Start();
 			Queue.PhysicalThreadCount = 0;
 			Exception e = Assert.Throws<Exception>(delegate { new Item("a", null, null).Start(); });
 			Assert.Equal("Pooled thread count is zero", e.Message);
+			gate.Set();
+			Assert.True(pending.Done.WaitOne(5000)); // a removed worker still runs what it holds
 		}
 
 		[Fact]
