@@ -158,20 +158,20 @@ namespace TALDANEX.Thread
 		/// </summary>
 		public void Add(PooledThread thread)
 		{
-			pool QR = null;
+			pool leastBusy = null;
 			for(int i=0;i<pools.Count;i++) // find the most decrease thread os pool.
 			{
-				if(QR == null) QR = pools[i];
+				if(leastBusy == null) leastBusy = pools[i];
 				else
 				{
 					// On equal counts the earlier pool is kept, so with pending counts 3, 1, 1 the
 					// second pool receives the item.
-					QR = QR.Count > pools[i].Count ? pools[i] : QR;
+					leastBusy = leastBusy.Count > pools[i].Count ? pools[i] : leastBusy;
 				}
 			}
-			if(QR != null) 
+			if(leastBusy != null) 
 			{
-				QR.Add(thread);
+				leastBusy.Add(thread);
 				if(ThreadAdded != null) ThreadAdded(this, new ThreadAddEventArgs(thread, thread.Category));
 			}
 			else throw new Exception("Pooled thread count is zero");
