@@ -19,7 +19,7 @@ namespace TALDANEX.Thread
 		/// <summary>
 		/// Entity a pooled thread.
 		/// </summary>
-		public delegate void ThreadComplete(PooledThread Manager);
+		public delegate void ThreadComplete(PooledThread Thread);
 		
 		public event ThreadComplete OnThreadComplete;
 
